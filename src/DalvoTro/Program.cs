@@ -173,5 +173,27 @@ namespace DalvoTro
                 System.Diagnostics.Trace.WriteLine(e.Message);
             }
         }
+
+        // Every File.Delete in Program comes here: a file that cannot be deleted is reported
+        // and the program ends with exit code 1, while the files after it are still deleted.
+        private static class File
+        {
+            public static void Delete(string path)
+            {
+                try
+                {
+                    System.IO.File.Delete(path);
+                }
+                catch (DirectoryNotFoundException)
+                {
+                    // a folder that is not there holds nothing to delete
+                }
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine(e.Message);
+                    Environment.ExitCode = 1;
+                }
+            }
+        }
     }
 }

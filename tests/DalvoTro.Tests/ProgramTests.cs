@@ -96,11 +96,15 @@ namespace DalvoTro.Tests
         public void GoesOnPastAFileItCannotDelete()
         {
             Directory.CreateDirectory("c:\\Program Files\\TELVOVIO\\Ionic.Zip.dll");
+            File.WriteAllText("c:\\Program Files\\TELVOVIO\\Telvovio.ActiveX.Security.dll", "1");
             File.WriteAllText("c:\\Program Files (x86)\\TELVOVIO\\Ionic.Zip.dll", "1");
             File.WriteAllText("c:\\Windows\\Downloaded Program Files\\Ionic.Zip.dll", "1");
 
             RunProgram();
 
+            Assert.Equal(1, Environment.ExitCode);
+            Environment.ExitCode = 0;
+            Assert.False(File.Exists("c:\\Program Files\\TELVOVIO\\Telvovio.ActiveX.Security.dll"));
             Assert.False(File.Exists("c:\\Program Files (x86)\\TELVOVIO\\Ionic.Zip.dll"));
             Assert.False(File.Exists("c:\\Windows\\Downloaded Program Files\\Ionic.Zip.dll"));
             AssertTelvovioKeysGone();
