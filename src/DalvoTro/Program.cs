@@ -59,21 +59,21 @@ namespace DalvoTro
             DeleteModuleUsage();
         }
 
-        private static void DeleteRegs(string key1, string key2)
+        private static void DeleteRegs(string packedProductCode, string productCode)
         {
-            Registry.ClassesRoot.DeleteSubKeyTree("Installer\\Features\\" + key1, false);
-            Registry.ClassesRoot.DeleteSubKeyTree("Installer\\Products\\" + key1, false);
-            Registry.ClassesRoot.DeleteSubKeyTree("Installer\\UpgradeCodes\\" + key1, false);
+            Registry.ClassesRoot.DeleteSubKeyTree("Installer\\Features\\" + packedProductCode, false);
+            Registry.ClassesRoot.DeleteSubKeyTree("Installer\\Products\\" + packedProductCode, false);
+            Registry.ClassesRoot.DeleteSubKeyTree("Installer\\UpgradeCodes\\" + packedProductCode, false);
 
-            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Classes\\Installer\\Features\\" + key1, false);
-            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Classes\\Installer\\Products\\" + key1, false);
+            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Classes\\Installer\\Features\\" + packedProductCode, false);
+            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Classes\\Installer\\Products\\" + packedProductCode, false);
 
-            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{" + key2 + "}", false);
+            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{" + productCode + "}", false);
 
-            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UpgradeCodes\\" + key1, false);
-            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\93472AE4452C39C4992F9705D851296C\\" + key1, false);
-            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\" + key1, false);
-            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Products\\" + key1, false);
+            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UpgradeCodes\\" + packedProductCode, false);
+            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\93472AE4452C39C4992F9705D851296C\\" + packedProductCode, false);
+            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\" + packedProductCode, false);
+            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Products\\" + packedProductCode, false);
         }
 
         private static void DeleteModuleUsageForFile(string file)
